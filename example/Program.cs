@@ -17,5 +17,8 @@ public partial class DynamicCallEmitter
 		Console.WriteLine("ulong.MaxValue as long = " + new UInt64Value(ulong.MaxValue).AsNumeric().ToInt64());
 		DynamicValue day = new EnumValue(typeof(DayOfWeek), new Int32Value(5));
 		Console.WriteLine("enum 5 = " + day.GetObject() + " (" + day.GetValueType() + ")");
+		DynamicValue guarded = new SynchronizedValue(day);
+		guarded.SetObject(DayOfWeek.Sunday);
+		Console.WriteLine("synchronized write = " + day.GetObject());
 	}
 }

@@ -719,5 +719,10 @@ public partial class DynamicCallEmitter
 			Thread.MemoryBarrier();
 			return result;
 		}
+
+		public SynchronizedValue(DynamicValue innerValue)
+		{
+			this.innerValue = innerValue;
+		}
 	}
 }
