@@ -618,7 +618,9 @@ public partial class DynamicCallEmitter
 		public override bool ToBoolean2()
 		{
 			DynamicValue inner = innerValue;
-			return inner.ToBoolean2();
+			bool result = inner.ToBoolean2();
+			Thread.MemoryBarrier();
+			return result;
 		}
 
 		public override byte ToByte()
