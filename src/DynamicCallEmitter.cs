@@ -596,9 +596,9 @@ public partial class DynamicCallEmitter
 
 		public override int ToInt32()
 		{
-			int num = innerValue.ToInt32();
+			int result = innerValue.ToInt32();
 			Thread.MemoryBarrier();
-			return num;
+			return result;
 		}
 
 		public override uint ToUInt32()
@@ -617,8 +617,7 @@ public partial class DynamicCallEmitter
 
 		public override bool ToBoolean2()
 		{
-			DynamicValue inner = innerValue;
-			bool result = inner.ToBoolean2();
+			bool result = innerValue.ToBoolean2();
 			Thread.MemoryBarrier();
 			return result;
 		}
@@ -632,8 +631,7 @@ public partial class DynamicCallEmitter
 
 		public override long ToInt64()
 		{
-			DynamicValue inner = innerValue;
-			long result = inner.ToInt64();
+			long result = innerValue.ToInt64();
 			Thread.MemoryBarrier();
 			return result;
 		}
@@ -668,8 +666,7 @@ public partial class DynamicCallEmitter
 		public override void SetObject(object value)
 		{
 			Thread.MemoryBarrier();
-			DynamicValue inner = innerValue;
-			inner.SetObject(value);
+			innerValue.SetObject(value);
 		}
 
 		public override short ToInt16()
@@ -681,16 +678,14 @@ public partial class DynamicCallEmitter
 
 		public override object GetObject()
 		{
-			DynamicValue inner = innerValue;
-			object result = inner.GetObject();
+			object result = innerValue.GetObject();
 			Thread.MemoryBarrier();
 			return result;
 		}
 
 		public override Type GetValueType()
 		{
-			DynamicValue inner = innerValue;
-			return inner.GetValueType();
+			return innerValue.GetValueType();
 		}
 
 		public override DynamicValue Clone()
@@ -716,8 +711,7 @@ public partial class DynamicCallEmitter
 
 		public override ushort ToUInt16()
 		{
-			DynamicValue inner = innerValue;
-			ushort result = inner.ToUInt16();
+			ushort result = innerValue.ToUInt16();
 			Thread.MemoryBarrier();
 			return result;
 		}
