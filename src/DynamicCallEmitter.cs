@@ -413,9 +413,7 @@ public partial class DynamicCallEmitter
 
 		public override void SetObject(object newValue)
 		{
-			BoolValue target = this;
-			bool converted = Convert.ToBoolean(newValue);
-			target.value = converted;
+			value = Convert.ToBoolean(newValue);
 		}
 
 		public override object GetObject()
@@ -452,7 +450,6 @@ public partial class DynamicCallEmitter
 
 		public override DynamicValue Clone()
 		{
-			MethodBase method = this.method;
 			return new MethodCall(method);
 		}
 
@@ -508,7 +505,6 @@ public partial class DynamicCallEmitter
 
 		public override DynamicValue Clone()
 		{
-			ushort value = this.value;
 			return new UInt16Value(value);
 		}
 
