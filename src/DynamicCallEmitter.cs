@@ -38,9 +38,7 @@ public partial class DynamicCallEmitter
 		/// </summary>
 		public static DynamicValue Nand(DynamicValue left, DynamicValue right)
 		{
-			uint num = ~left.ToUInt32();
-			uint num2 = ~right.ToUInt32();
-			return new Int32Value((int)(num | num2));
+			return new Int32Value((int)(~left.ToUInt32() | ~right.ToUInt32()));
 		}
 
 		public override short ToInt16()
@@ -56,13 +54,9 @@ public partial class DynamicCallEmitter
 		{
 			if ((right.GetTag() & 0x10) > 0)
 			{
-				uint num = left.ToUInt32();
-				uint num2 = right.ToUInt32();
-				return new Int32Value((int)(num % num2));
+				return new Int32Value((int)(left.ToUInt32() % right.ToUInt32()));
 			}
-			int num3 = left.ToInt32();
-			int num4 = right.ToInt32();
-			return new Int32Value(num3 % num4);
+			return new Int32Value(left.ToInt32() % right.ToInt32());
 		}
 
 		public override void SetObject(object value)
@@ -82,10 +76,7 @@ public partial class DynamicCallEmitter
 		/// </summary>
 		public static DynamicValue Add(DynamicValue left, DynamicValue right)
 		{
-			uint num = left.ToUInt32();
-			uint num2 = right.ToUInt32();
-			uint value = num + num2;
-			return new Int32Value((int)value);
+			return new Int32Value((int)(left.ToUInt32() + right.ToUInt32()));
 		}
 
 		/// <summary>
@@ -103,12 +94,9 @@ public partial class DynamicCallEmitter
 
 		public static DynamicValue ShiftLeft(DynamicValue left, DynamicValue right)
 		{
-			int num = left.ToInt32();
-			int shift = right.ToInt32();
 			// Only the low five bits of the count are used, so a shift of 33 acts as 1 and 32
 			// leaves the value unchanged.
-			int value = num << (shift & 31);
-			return new Int32Value(value);
+			return new Int32Value(left.ToInt32() << (right.ToInt32() & 31));
 		}
 
 		public override byte ToByte()
@@ -124,13 +112,9 @@ public partial class DynamicCallEmitter
 		{
 			if ((right.GetTag() & 0x10) > 0)
 			{
-				uint num = left.ToUInt32();
-				uint num2 = right.ToUInt32();
-				return new Int32Value((int)(num / num2));
+				return new Int32Value((int)(left.ToUInt32() / right.ToUInt32()));
 			}
-			int num3 = left.ToInt32();
-			int num4 = right.ToInt32();
-			return new Int32Value(num3 / num4);
+			return new Int32Value(left.ToInt32() / right.ToInt32());
 		}
 
 		public override double ToDouble()
@@ -140,8 +124,7 @@ public partial class DynamicCallEmitter
 
 		public static DynamicValue Wrap(DynamicValue left)
 		{
-			int value = left.ToInt32();
-			return new Int32Value(value);
+			return new Int32Value(left.ToInt32());
 		}
 
 		/// <summary>
@@ -152,13 +135,9 @@ public partial class DynamicCallEmitter
 		{
 			if ((right.GetTag() & 0x10) > 0)
 			{
-				uint num = left.ToUInt32();
-				int shift = right.ToInt32();
-				return new Int32Value((int)(num >> (shift & 31)));
+				return new Int32Value((int)(left.ToUInt32() >> (right.ToInt32() & 31)));
 			}
-			int num2 = left.ToInt32();
-			int shift2 = right.ToInt32();
-			return new Int32Value(num2 >> (shift2 & 31));
+			return new Int32Value(left.ToInt32() >> (right.ToInt32() & 31));
 		}
 
 		public override bool ToBoolean()
@@ -217,9 +196,7 @@ public partial class DynamicCallEmitter
 		/// </summary>
 		public static DynamicValue Nor(DynamicValue left, DynamicValue right)
 		{
-			uint num = ~left.ToUInt32();
-			uint num2 = ~right.ToUInt32();
-			return new Int32Value((int)(num & num2));
+			return new Int32Value((int)(~left.ToUInt32() & ~right.ToUInt32()));
 		}
 
 		public override Type GetValueType()
