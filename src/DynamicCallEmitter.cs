@@ -164,26 +164,26 @@ public partial class DynamicCallEmitter
 			int flags = 0;
 			if ((right.GetTag() & 0x10) > 0)
 			{
-				uint num = left.ToUInt32();
-				uint num2 = right.ToUInt32();
-				if (num == num2)
+				uint leftValue = left.ToUInt32();
+				uint rightValue = right.ToUInt32();
+				if (leftValue == rightValue)
 				{
 					flags |= 8;
 				}
-				else if (num < num2)
+				else if (leftValue < rightValue)
 				{
 					flags |= 64;
 				}
 			}
 			else
 			{
-				int num3 = left.ToInt32();
-				int num4 = right.ToInt32();
-				if (num3 == num4)
+				int leftValue = left.ToInt32();
+				int rightValue = right.ToInt32();
+				if (leftValue == rightValue)
 				{
 					flags |= 8;
 				}
-				else if (num3 < num4)
+				else if (leftValue < rightValue)
 				{
 					flags |= 64;
 				}
