@@ -35,7 +35,7 @@ public partial class DynamicCallEmitter
 		/// <summary>
 		/// The truth test for references: true when there is an object.
 		/// </summary>
-		public virtual bool ToBoolean2()
+		public virtual bool IsNotNull()
 		{
 			return GetObject() != null;
 		}

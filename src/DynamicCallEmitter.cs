@@ -588,9 +588,9 @@ public partial class DynamicCallEmitter
 			return result;
 		}
 
-		public override bool ToBoolean2()
+		public override bool IsNotNull()
 		{
-			bool result = innerValue.ToBoolean2();
+			bool result = innerValue.IsNotNull();
 			Thread.MemoryBarrier();
 			return result;
 		}
